@@ -187,12 +187,14 @@ namespace Lotus
 
         #region -- GetTokenAndKeyAsync 异步获取token和公钥--
         /// <summary>
-        /// Both requests start at once. The callback runs once, after both token and key are
-        /// non-empty, whichever arrives last.
+        /// Both requests start at once. The callback runs once, after both token and key of this
+        /// call are non-empty, whichever arrives last.
         /// </summary>
         public void GetTokenAndKeyAsync(Action<string, string> callback)
         {
             _waitLock = false;
+            _token = null;
+            _key = null;
             getTokenAndKeyCallback = callback;
             GetTokenAsync((string tokenCallback) =>
             {
@@ -210,7 +212,7 @@ namespace Lotus
         private static void CallbackWait(string token, string key)
         {
             // Each call only fills a slot that is still empty, so the null passed for the other
-            // slot leaves it unchanged. Both fields are static and are not cleared here.
+            // slot leaves it unchanged. GetTokenAndKeyAsync empties both before its requests.
             _token = string.IsNullOrEmpty(_token) ? token : _token;
             _key = string.IsNullOrEmpty(_key) ? key : _key;
             Debug.Log("token received: " + !string.IsNullOrEmpty(_token) + "\nkey: " + _key);

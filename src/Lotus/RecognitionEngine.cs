@@ -110,10 +110,10 @@ namespace Lotus
         private static Dictionary<int, RecognitionEngine> _recoEngineDic = new Dictionary<int, RecognitionEngine>();
 
         /// <summary>
-        /// This is shared by all engines and holds the camera id of the latest Instance() call.
-        /// Dispose removes the dictionary entry under this value.
+        /// The camera id that Instance() cached this engine under. Dispose removes the dictionary
+        /// entry under this value.
         /// </summary>
-        private static int _cameraId;
+        private int _cameraId;
 
         [DllImport("recognition-engine")]
         internal static extern int recognition_engine_create(int cameraId, RecognitionType recognitionType);
@@ -171,20 +171,20 @@ namespace Lotus
         /// </summary>
         public static RecognitionEngine Instance(int cameraId, RecognitionType recognitionType)
         {
-            _cameraId = cameraId;
             RecognitionEngine instance = null;
-            if (_recoEngineDic.ContainsKey(_cameraId))
+            if (_recoEngineDic.ContainsKey(cameraId))
             {
                 Debug.Log("RecognitionEngine - GetInstance");
-                instance = _recoEngineDic[_cameraId];
+                instance = _recoEngineDic[cameraId];
                 return instance;
             }
 
             Debug.Log("RecognitionEngine - CreateNewInstance");
             // The camera server is initialised before the native engine is created.
             CameraServer.Init();
-            instance = new RecognitionEngine(recognition_engine_create(_cameraId, recognitionType));
-            _recoEngineDic.Add(_cameraId, instance);
+            instance = new RecognitionEngine(recognition_engine_create(cameraId, recognitionType));
+            instance._cameraId = cameraId;
+            _recoEngineDic.Add(cameraId, instance);
             return instance;
         }
 
@@ -209,7 +209,7 @@ namespace Lotus
             DisconnectServer();
             recognition_engine_destroy(_cppObjId);
 
-            if (_recoEngineDic.ContainsKey(_cameraId))
+            if (_recoEngineDic.ContainsKey(_cameraId) && _recoEngineDic[_cameraId] == this)
             {
                 Debug.Log("RecognitionEngine - RemoveInstance _cameraId-> " + _cameraId);
                 _recoEngineDic.Remove(_cameraId);
