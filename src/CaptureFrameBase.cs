@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Lotus;
 using UnityEngine;
@@ -99,6 +100,12 @@ public class CaptureFrameBase : ILotusEventHandler
     public int CreateTextureID()
     {
         int id;
+        // Once all 1024 ids are taken, the cache keeps only the ids whose copy is still pending, so
+        // the others are handed out again.
+        if (_texID_Cache.Count >= 1024)
+        {
+            _texID_Cache = new Stack<int>(_texIDs.Where(t => !t.GetRenderState()).Select(t => t.GetTexID()));
+        }
         do
         {
             // The int overload excludes the upper bound, so ids fall in 0 to 1023. Drawing repeats

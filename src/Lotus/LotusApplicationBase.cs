@@ -382,8 +382,8 @@ namespace Lotus
             using (fileStream = new FileStream(path, FileMode.Create))
             {
                 byte[] outPutByte = null;
-                // Content is written as ASCII, so any non-ASCII character is stored as '?'.
-                outPutByte = Encoding.ASCII.GetBytes(content);
+                // Content is written as UTF-8, which LoadData's StreamReader reads back.
+                outPutByte = Encoding.UTF8.GetBytes(content);
                 fileStream.Write(outPutByte, 0, outPutByte.Length);
                 fileStream.Flush();
             }

@@ -108,10 +108,9 @@ namespace Lotus
 
                 for (int i = 0; i < nEvents.Length; ++i)
                 {
-                    // Every handler sees every event in native order. Registering or unregistering
-                    // inside OnEvent changes the list during foreach and throws
-                    // InvalidOperationException.
-                    foreach (ILotusEventHandler handler in _handlers)
+                    // Every handler sees every event in native order. A copy of the list is walked,
+                    // so a handler may register or unregister inside OnEvent.
+                    foreach (ILotusEventHandler handler in _handlers.ToArray())
                     {
                         // Codes are cast without checking, so values outside the enum arrive as
                         // unnamed LotusEvent values.

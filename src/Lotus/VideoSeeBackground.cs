@@ -170,7 +170,7 @@ namespace Lotus
                 texormate = TextureFormat.BGRA32;
                 // Windows uses one BGRA32 texture. The 0x0 UV texture exists only so a native
                 // pointer can still be passed, and format is 0. Other platforms keep Alpha8 and
-                // format 0 and do not assign _textureUV here.
+                // format 0, and pass a null UV pointer when _textureUV is not assigned.
                 _textureUV = new Texture2D(0, 0);
                 format = 0;
             }
@@ -181,7 +181,7 @@ namespace Lotus
 
             // The full frame width and height are passed, not the UV plane size, together with the
             // format flag chosen above.
-            video_see_background_setTexturePtr(_cppObjId, _textureY.GetNativeTexturePtr(), _textureUV.GetNativeTexturePtr(), width, height, format);
+            video_see_background_setTexturePtr(_cppObjId, _textureY.GetNativeTexturePtr(), _textureUV != null ? _textureUV.GetNativeTexturePtr() : IntPtr.Zero, width, height, format);
         }
     }
 }

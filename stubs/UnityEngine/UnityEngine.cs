@@ -27,7 +27,7 @@ namespace UnityEngine
         public static void LogError(object message) { Console.Error.WriteLine(message); }
     }
 
-    public enum RuntimePlatform { WindowsEditor, WindowsPlayer, Android, WSAPlayerX86, WSAPlayerX64 }
+    public enum RuntimePlatform { WindowsEditor, WindowsPlayer, Android, WSAPlayerX86, WSAPlayerX64, IPhonePlayer }
 
     public static class Application
     {

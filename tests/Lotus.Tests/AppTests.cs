@@ -35,10 +35,12 @@ namespace Lotus.Tests
             Assert.Contains("DomainHost content is null", Host.Log(() => Assert.Null(app.GetDomainHost())));
         }
 
-        [Fact]
-        public void TokenIsFetchedOnceThenAnsweredFromItsFile()
+        [Theory]
+        [InlineData("lotus")]
+        [InlineData("lotus-données")]
+        public void TokenIsFetchedOnceThenAnsweredFromItsFile(string folder)
         {
-            using (Host host = new Host())
+            using (Host host = new Host(folder))
             {
                 string token = host.Token();
                 AuthTokenData saved = JsonConvert.DeserializeObject<AuthTokenData>(File.ReadAllText(Path.Combine(host.Folder, "secret")));

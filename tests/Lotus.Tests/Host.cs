@@ -18,11 +18,12 @@ namespace Lotus.Tests
     sealed class Host : IDisposable
     {
         public readonly AuthServer Server = new AuthServer("key", "secret");
-        public readonly string Folder = Directory.CreateTempSubdirectory("lotus").FullName;
+        public readonly string Folder;
         public readonly LotusApplicationBase App;
 
-        public Host()
+        public Host(string folder = "lotus")
         {
+            Folder = Directory.CreateTempSubdirectory(folder).FullName;
             Server.Start();
             Application.persistentDataPath = Folder;
             App = Awake(new LotusApplicationBase { domainHost = Server.Url, appKey = "key", appSecret = "secret" });

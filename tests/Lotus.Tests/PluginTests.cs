@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Lotus;
 using UnityEngine;
 using Xunit;
@@ -182,6 +183,12 @@ namespace Lotus.Tests
             Application.platform = RuntimePlatform.Android;
             VideoSeeBackground android = Previewing(640, 480);
             android.CreateTextureAndPass2Plugin(640, 480);
+            // Other platforms, such as iOS, get an Alpha8 texture and no UV texture.
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            VideoSeeBackground other = VideoSeeBackground.CreateNewInstance(0);
+            other.CreateTextureAndPass2Plugin(640, 480);
+            Assert.Equal(TextureFormat.Alpha8, other._textureY.format);
+            other.Dispose();
             Application.platform = RuntimePlatform.WindowsEditor;
             VideoSeeBackground windows = Previewing(640, 480);
             windows.CreateTextureAndPass2Plugin(640, 480);
@@ -229,6 +236,9 @@ namespace Lotus.Tests
             Dispatch();
             Assert.Equal(0, Pixels(photo, size).Last());
             background.Dispose();
+
+            // Past 1024 ids over the app's lifetime, ids whose copy is done are handed out again.
+            Assert.True(Task.Run(() => { for (int i = 0; i < 1024; i++) capture.CreateTextureID(); }).Wait(10000));
         }
 
         [Fact]
