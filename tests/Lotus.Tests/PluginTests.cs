@@ -209,7 +209,7 @@ namespace Lotus.Tests
         }
 
         [Fact]
-        public void PhotographIsCopiedOnceAtTheNextFrame()
+        public async Task PhotographIsCopiedOnceAtTheNextFrame()
         {
             CaptureFrameBase capture = CaptureFrameBase.Instance();
             HashSet<int> ids = new HashSet<int>();
@@ -238,7 +238,7 @@ namespace Lotus.Tests
             background.Dispose();
 
             // Past 1024 ids over the app's lifetime, ids whose copy is done are handed out again.
-            Assert.True(Task.Run(() => { for (int i = 0; i < 1024; i++) capture.CreateTextureID(); }).Wait(10000));
+            await Task.Run(() => { for (int i = 0; i < 1024; i++) capture.CreateTextureID(); }).WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         [Fact]
