@@ -119,8 +119,7 @@ namespace Lotus
         /// </summary>
         public void GetPublicKeyAsync(Action<string> callbackFun)
         {
-            string loadContent = string.Empty;
-            loadContent = LoadData(_publicKeyPath);
+            string loadContent = LoadData(_publicKeyPath);
             if (string.IsNullOrEmpty(loadContent))
             {
                 StartCoroutine(LotusAuthorization.GetPubulicKey(domainHost, this, callbackFun));
@@ -135,15 +134,13 @@ namespace Lotus
 
         public void GetTokenAsync(Action<string> callbackFun)
         {
-            string loadContent = string.Empty;
-
             // The list is rebuilt on each call, so UpdateSecretFile appends to the list just
             // loaded, or to an empty one.
             userList = new List<UserData>();
-            loadContent = LoadData(_secretListPath);
+            string loadContent = LoadData(_secretListPath);
             if (!string.IsNullOrEmpty(loadContent))
             {
-                CheckUseData(loadContent);
+                CheckUserData(loadContent);
             }
             else
             {
@@ -151,8 +148,7 @@ namespace Lotus
                 _tokenDataPath = Application.persistentDataPath + "/" + appSecret;
             }
 
-            AuthTokenData tokenData = null;
-            tokenData = GetTokenJsonObj();
+            AuthTokenData tokenData = GetTokenJsonObj();
 
             // A missing list, an unlisted secret or an empty token file each cause a network
             // fetch.
@@ -162,12 +158,10 @@ namespace Lotus
                 return;
             }
 
-            int expiresTime = 0;
-            expiresTime = tokenData.expires_in;
-            DateTime creationDate = DateTime.MinValue;
+            int expiresTime = tokenData.expires_in;
             // creation_date holds local time written as "yyyy-MM-dd HH:mm:ss" by GetToken.
             // Convert.ToDateTime parses it with the current culture.
-            creationDate = Convert.ToDateTime(tokenData.creation_date);
+            DateTime creationDate = Convert.ToDateTime(tokenData.creation_date);
             // For example, with expires_in 7200, a token saved 7201 seconds ago is refetched. One
             // saved 7200 seconds ago is still used.
             if (!TokenIsValid(creationDate, expiresTime))
@@ -177,9 +171,7 @@ namespace Lotus
                 return;
             }
 
-            string backContent = string.Empty;
-            backContent = tokenData.access_token;
-            callbackFun(backContent);
+            callbackFun(tokenData.access_token);
         }
 
 
@@ -227,17 +219,16 @@ namespace Lotus
 
         #endregion
 
-        #region -- CheckUseData 根据UserData检测用户是否存在--
+        #region -- CheckUserData 根据UserData检测用户是否存在--
         /// <summary>
         /// 检测用户数据
         /// </summary>
         /// <param name="checkContent"></param>
-        private void CheckUseData(string checkContent)
+        private void CheckUserData(string checkContent)
         {
             // The list is rebuilt through UserData's constructor, whose parameter names match the
             // Secret and TokenFilePath properties. The first entry with a matching secret wins.
             userList = JsonConvert.DeserializeObject<List<UserData>>(checkContent);
-            string outPutContentPath = string.Empty;
             for (int i = 0; i < userList.Count; i++)
             {
                 if (appSecret == userList[i].Secret)
@@ -260,11 +251,10 @@ namespace Lotus
         /// </summary>
         private bool TokenIsValid(DateTime creationDate, int expiresTime)
         {
-            TimeSpan nowDateTimeMinus = DateTime.Now - creationDate;
-            double nowDateTotalSeconds = nowDateTimeMinus.TotalSeconds;
-            if (nowDateTotalSeconds > expiresTime)
+            double elapsedSeconds = (DateTime.Now - creationDate).TotalSeconds;
+            if (elapsedSeconds > expiresTime)
             {
-                Debug.Log("Security TimeOut : " + nowDateTotalSeconds + " : " + expiresTime + "\nLatest data has been automatically obtained for you");
+                Debug.Log("Security TimeOut : " + elapsedSeconds + " : " + expiresTime + "\nLatest data has been automatically obtained for you");
                 return false;
             }
             return true;
@@ -274,40 +264,31 @@ namespace Lotus
         #region -- GetTokenJsonObj 加载token信息生成json对象--
         private AuthTokenData GetTokenJsonObj()
         {
-            string loadContent = string.Empty;
-            loadContent = LoadData(_tokenDataPath);
+            string loadContent = LoadData(_tokenDataPath);
             if (string.IsNullOrEmpty(loadContent))
             {
                 return null;
             }
-            AuthTokenData tokenData = JsonConvert.DeserializeObject<AuthTokenData>(loadContent);
-
-            return tokenData;
+            return JsonConvert.DeserializeObject<AuthTokenData>(loadContent);
         }
         #endregion
 
-        #region - -LoadData 根据路径加载文件数据--
+        #region -- LoadData 根据路径加载文件数据--
         /// <summary>
         /// 加载数据
         /// </summary>
         /// <param name="path">路径</param>
         private string LoadData(string path)
         {
-            StreamReader streamReader = null;
-            FileStream fileStream = null;
-            string inputXML = string.Empty;
-            string outPutXML = string.Empty;
             // OpenOrCreate turns a missing file into an empty one that reads as "", which callers
             // treat as not cached.
-            using (fileStream = new FileStream(path, FileMode.OpenOrCreate))
+            using (FileStream fileStream = new FileStream(path, FileMode.OpenOrCreate))
             {
-                using (streamReader = new StreamReader(fileStream))
+                using (StreamReader streamReader = new StreamReader(fileStream))
                 {
-                    outPutXML = streamReader.ReadToEnd();
+                    return streamReader.ReadToEnd();
                 }
             }
-
-            return outPutXML;
         }
         #endregion
 
@@ -316,30 +297,30 @@ namespace Lotus
         /// 分区保存
         /// </summary>
         /// <param name="seriousType">类型</param>
-        /// <param name="srcContentType">源内容</param>
-        private void DivisionSerious(SeriousType seriousType, object srcContentType)
+        /// <param name="srcContent">源内容</param>
+        private void DivisionSerious(SeriousType seriousType, object srcContent)
         {
             string outPutContent = string.Empty;
-            string paht = string.Empty;
+            string path = string.Empty;
 
             switch (seriousType)
             {
                 case SeriousType.TokenData:
                     {
-                        outPutContent = ObjToJson(srcContentType);
-                        paht = _tokenDataPath;
+                        outPutContent = ObjToJson(srcContent);
+                        path = _tokenDataPath;
                     }
                     break;
                 case SeriousType.PublicKey:
                     {
-                        outPutContent = srcContentType.ToString();
-                        paht = _publicKeyPath;
+                        outPutContent = srcContent.ToString();
+                        path = _publicKeyPath;
                     }
                     break;
             }
 
             // SaveData truncates, so each save replaces the whole file.
-            SaveData(paht, outPutContent);
+            SaveData(path, outPutContent);
 
             // Only token saves touch the secret list.
             if (seriousType == SeriousType.TokenData)
@@ -354,17 +335,16 @@ namespace Lotus
         /// </summary>
         private void UpdateSecretFile()
         {
-            string listContent = string.Empty;
             if (_userExists)
             {
                 // A secret already listed is not added again.
                 return;
             }
 
-            // The entry records the token path chosen in CheckUseData or GetTokenAsync for this
+            // The entry records the token path chosen in CheckUserData or GetTokenAsync for this
             // secret.
             userList.Add(new UserData(appSecret, _tokenDataPath));
-            listContent = JsonConvert.SerializeObject(userList);
+            string listContent = JsonConvert.SerializeObject(userList);
             SaveData(_secretListPath, listContent);
         }
         #endregion
@@ -378,12 +358,10 @@ namespace Lotus
         private void SaveData(string path, string content)
         {
             Debug.Log(path);
-            FileStream fileStream = null;
-            using (fileStream = new FileStream(path, FileMode.Create))
+            using (FileStream fileStream = new FileStream(path, FileMode.Create))
             {
-                byte[] outPutByte = null;
                 // Content is written as UTF-8, which LoadData's StreamReader reads back.
-                outPutByte = Encoding.UTF8.GetBytes(content);
+                byte[] outPutByte = Encoding.UTF8.GetBytes(content);
                 fileStream.Write(outPutByte, 0, outPutByte.Length);
                 fileStream.Flush();
             }
@@ -394,16 +372,13 @@ namespace Lotus
         /// <summary>
         /// 对象转化为Json
         /// </summary>
-        /// <param name="srcContentType">源Object</param>
+        /// <param name="srcContent">源Object</param>
         /// <returns></returns>
-        private string ObjToJson(object srcContentType)
+        private string ObjToJson(object srcContent)
         {
-            string outPutContent = string.Empty;
             // The "as" cast yields null for anything that is not an AuthTokenData, and null is
             // serialized as "null".
-            outPutContent = JsonConvert.SerializeObject(srcContentType as AuthTokenData);
-
-            return outPutContent;
+            return JsonConvert.SerializeObject(srcContent as AuthTokenData);
         }
         #endregion
 
