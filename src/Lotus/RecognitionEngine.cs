@@ -171,18 +171,16 @@ namespace Lotus
         /// </summary>
         public static RecognitionEngine Instance(int cameraId, RecognitionType recognitionType)
         {
-            RecognitionEngine instance = null;
             if (_recoEngineDic.ContainsKey(cameraId))
             {
                 Debug.Log("RecognitionEngine - GetInstance");
-                instance = _recoEngineDic[cameraId];
-                return instance;
+                return _recoEngineDic[cameraId];
             }
 
             Debug.Log("RecognitionEngine - CreateNewInstance");
             // The camera server is initialised before the native engine is created.
             CameraServer.Init();
-            instance = new RecognitionEngine(recognition_engine_create(cameraId, recognitionType));
+            RecognitionEngine instance = new RecognitionEngine(recognition_engine_create(cameraId, recognitionType));
             instance._cameraId = cameraId;
             _recoEngineDic.Add(cameraId, instance);
             return instance;
@@ -246,15 +244,13 @@ namespace Lotus
         public void AddTargetFileAsync(string targetFile, int targetId, OnAddTargetCallback callback)
         {
             // An empty vocabulary is passed for this overload.
-            string ordVoc = string.Empty;
-            AddTargetFileAsync(targetFile, ordVoc, targetId, callback);
+            AddTargetFileAsync(targetFile, string.Empty, targetId, callback);
         }
 
         public void AddTargetFileAsync(string targetFile, string orbVoc, OnAddTargetCallback callback)
         {
             // This overload always passes -1 as the target id.
-            int targetId = -1;
-            AddTargetFileAsync(targetFile, orbVoc, targetId, callback);
+            AddTargetFileAsync(targetFile, orbVoc, -1, callback);
         }
 
         private void AddTargetFileAsync(string targetFile, string orbVoc, int targetId, OnAddTargetCallback callback)
@@ -382,30 +378,28 @@ namespace Lotus
 
                 // Quaternion.Euler takes degrees. The correction is applied after the handedness
                 // change, and only on HoloLens.
-                Matrix4x4 devicedeviation = Matrix4x4.Rotate(Quaternion.Euler(_hololensDeviceDeviationCorrectionEuler));
-                target2rgbcamera = devicedeviation * target2rgbcamera;
+                Matrix4x4 deviceDeviation = Matrix4x4.Rotate(Quaternion.Euler(_hololensDeviceDeviationCorrectionEuler));
+                target2rgbcamera = deviceDeviation * target2rgbcamera;
             }
         }
 
         /// <summary>
         /// The result has determinant -1, so it changes handedness. The rotation is 180° about z,
-        /// taking (x,y,z) to (-x,-y,z). zMirror then negates x. For example, (1,2,3) becomes
+        /// taking (x,y,z) to (-x,-y,z). xMirror then negates x. For example, (1,2,3) becomes
         /// (-1,-2,3) and then (1,-2,3), so the net effect flips y.
         /// </summary>
         private void Right2Left(out Matrix4x4 right2left)
         {
             //right-hand -> left-hand
-            right2left = Matrix4x4.identity;
-
-            Matrix4x4 zMirror = Matrix4x4.identity;
-            zMirror.m00 *= -1;
+            Matrix4x4 xMirror = Matrix4x4.identity;
+            xMirror.m00 *= -1;
 
             Vector3 upVector = new Vector3(0, -1, 0);
             Quaternion rot = Quaternion.LookRotation(new Vector3(0, 0, 1), upVector);
 
-            Matrix4x4 xRotya = Matrix4x4.TRS(Vector3.zero, rot, Vector3.one);
+            Matrix4x4 zRotation = Matrix4x4.TRS(Vector3.zero, rot, Vector3.one);
 
-            right2left = zMirror * xRotya;
+            right2left = xMirror * zRotation;
         }
     }
 }
