@@ -148,40 +148,40 @@ namespace Lotus
         /// <param name="height"></param>
         public void CreateTextureAndPass2Plugin(int width, int height)
         {
-            TextureFormat texormate = TextureFormat.Alpha8;
-            int format = 0;
+            TextureFormat textureFormat = TextureFormat.Alpha8;
+            TEXTURE_FORMAT format = TEXTURE_FORMAT.TEXTURE_RGB;
 
             // On Android the frame is split in two. Y is a full-size Alpha8 plane. UV is an RG16
-            // plane at half width and half height with two bytes per texel, and format is 1. For
+            // plane at half width and half height with two bytes per texel, and format is YUV. For
             // example, 640x480 gives Y 640x480 and UV 320x240. Odd sizes round down: 641/2 = 320.
             if (Application.platform == RuntimePlatform.Android)
             {
-                texormate = TextureFormat.Alpha8;
+                textureFormat = TextureFormat.Alpha8;
                 _textureUV = new Texture2D(width / 2, height / 2, TextureFormat.RG16, false);
                 _textureUV.filterMode = FilterMode.Bilinear;
                 _textureUV.Apply();
-                format = 1;
+                format = TEXTURE_FORMAT.TEXTURE_YUV;
             }
             else if (Application.platform == RuntimePlatform.WindowsPlayer
                     || Application.platform == RuntimePlatform.WindowsEditor
                     || Application.platform == RuntimePlatform.WSAPlayerX86
                     || Application.platform == RuntimePlatform.WSAPlayerX64)
             {
-                texormate = TextureFormat.BGRA32;
+                textureFormat = TextureFormat.BGRA32;
                 // Windows uses one BGRA32 texture. The 0x0 UV texture exists only so a native
-                // pointer can still be passed, and format is 0. Other platforms keep Alpha8 and
-                // format 0, and pass a null UV pointer when _textureUV is not assigned.
+                // pointer can still be passed, and format is RGB. Other platforms keep Alpha8 and
+                // format RGB, and pass a null UV pointer when _textureUV is not assigned.
                 _textureUV = new Texture2D(0, 0);
-                format = 0;
+                format = TEXTURE_FORMAT.TEXTURE_RGB;
             }
 
-            _textureY = new Texture2D(width, height, texormate, false);
+            _textureY = new Texture2D(width, height, textureFormat, false);
             _textureY.filterMode = FilterMode.Bilinear;
             _textureY.Apply();
 
             // The full frame width and height are passed, not the UV plane size, together with the
             // format flag chosen above.
-            video_see_background_setTexturePtr(_cppObjId, _textureY.GetNativeTexturePtr(), _textureUV != null ? _textureUV.GetNativeTexturePtr() : IntPtr.Zero, width, height, format);
+            video_see_background_setTexturePtr(_cppObjId, _textureY.GetNativeTexturePtr(), _textureUV != null ? _textureUV.GetNativeTexturePtr() : IntPtr.Zero, width, height, (int)format);
         }
     }
 }
