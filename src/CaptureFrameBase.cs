@@ -16,7 +16,7 @@ public class CaptureFrameBase : ILotusEventHandler
     public Texture2D _texture;
     public List<TexRenderData> _texIDs;
     public Stack<int> _texID_Cache;
-    private UnityEngine.Random ramNum;
+    private UnityEngine.Random _random;
 
     [DllImport("recognition-engine")]
     internal static extern float picture_texture_getDataSize(out int width, out int height);
@@ -42,7 +42,7 @@ public class CaptureFrameBase : ILotusEventHandler
         _texture = null;
         _texIDs = new List<TexRenderData>();
         _texID_Cache = new Stack<int>();
-        ramNum = new UnityEngine.Random();
+        _random = new UnityEngine.Random();
 
         LotusEventCenterBase.Instance().Register(this);
     }

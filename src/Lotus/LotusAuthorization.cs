@@ -17,8 +17,6 @@ namespace Lotus
         public static IEnumerator GetToken(string domainHost, string appKey, string appSecret,
         IAuthorizationListener listener, Action<string> tokenCallback)
         {
-            AuthTokenData tokenData = new AuthTokenData();
-
             Dictionary<string, string> headers = new Dictionary<string, string>();
             headers.Add("Content-Type", "application/json");
             // The Basic credential is "app/" + appKey + ":" + appSecret, UTF-8 encoded and then
@@ -45,7 +43,7 @@ namespace Lotus
             }
 
             Debug.Log("auth_token success");
-            tokenData = JsonConvert.DeserializeObject<AuthTokenData>(www.text);
+            AuthTokenData tokenData = JsonConvert.DeserializeObject<AuthTokenData>(www.text);
             // The token is stamped with local receipt time, in the format TokenIsValid's parse
             // reads back.
             tokenData.creation_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
